@@ -1,0 +1,84 @@
+using System;
+using System.Windows.Forms;
+
+
+namespace WordReportGenerator {
+
+	/// <summary>
+	/// Деятелинатор для инициализатора PCEventHandler
+	/// </summary>
+
+	public delegate void PathCreationEngineEventHandler(object sender, PathCreationEngineEventArgs e);
+	
+	
+	/// <summary>
+	/// Аргументы деятелинатора для инициализатора PCEventHandler
+	/// </summary>
+
+	public class PathCreationEngineEventArgs : EventArgs
+	{
+		private object _userData;
+		private string _path;
+		private DialogResult _result;
+		private Exception _systemException;
+
+		/// <summary>
+		///  Инициализатор аргументов PathCreationEngineEventArgs
+		/// </summary>
+
+		public PathCreationEngineEventArgs(string path)
+		{
+			_path = path;
+		}
+
+		/// <summary>
+		///  Инициализатор аргументов PathCreationEngineEventArgs
+		/// </summary>
+
+		public PathCreationEngineEventArgs(string path, DialogResult result)
+		{
+			_path = path;
+			_result = result;
+		}
+
+		/// <summary>
+		/// Пользовательский объект
+		/// </summary>
+
+		public object UserData
+		{
+			get { return _userData; }
+			set { _userData = value; }
+		}
+
+		/// <summary>
+		/// Путь к файлу
+		/// </summary>
+
+		public string Path
+		{
+			get { return _path; }
+			set { _path = value; }
+		}
+
+		/// <summary>
+		/// Результат обработки события
+		/// </summary>
+
+		public DialogResult Result
+		{
+			get { return _result; }
+			set { _result = value; }
+		}
+
+		/// <summary>
+		/// Ошибка
+		/// </summary>
+
+		public Exception Exception
+		{
+			get { return _systemException;}
+			set { _systemException = value;}
+		}
+	}
+}
