@@ -44,8 +44,16 @@ namespace WordReportGenerator
 				dt_wordreports = new DataTable("dt_wordreports");
 				del_wordreports = new List<int>();
 			}
+			// Mono's grid does not follow the row events of a reload, so a reload is announced once,
+			// as a reset, when it is done.
+			if (!init_wordreports) bs_wordreports.RaiseListChangedEvents = false;
 			dt_wordreports.Clear();
 			dt_wordreports.Load(dm.SelectWordreports(0).CreateDataReader());
+			if (!init_wordreports)
+			{
+				bs_wordreports.RaiseListChangedEvents = true;
+				bs_wordreports.ResetBindings(false);
+			}
 			if (init_wordreports)
 			{
 				// временно для реализации add, update, delete
@@ -73,11 +81,15 @@ namespace WordReportGenerator
 		void bs_wordreports_ListChanged(object sender, ListChangedEventArgs e)
 		{
 			// Edits made while a new row is pending are not flagged Upd, since that row is
-			// inserted as a whole.
-			if (e.ListChangedType == ListChangedType.ItemChanged && !isNewwordreports)
+			// inserted as a whole. A row already flagged is left as it is, since setting the flag
+			// raises ItemChanged again (Mono's BindingSource does not hold back nested changes).
+			if (e.ListChangedType == ListChangedType.ItemChanged && !isNewwordreports && !cwordreports["Upd"].Equals((byte)1))
 			{
 				cwordreports["Upd"] = 1;
 			}
+			// Mono's AddNew stays on the old row where .NET's moves to the new one, so the move that
+			// flags the new row Ins is made here.
+			if (e.ListChangedType == ListChangedType.ItemAdded && isNewwordreports) bs_wordreports.Position = e.NewIndex;
 		}
 
 		void bs_wordreports_PositionChanged(object sender, EventArgs e)

@@ -1,8 +1,33 @@
 using System;
+using System.IO;
 using System.Windows.Forms;
 
 
 namespace WordReportGenerator {
+
+	/// <summary>
+	/// Creates the program's folders
+	/// </summary>
+
+	public class PathCreationEngine
+	{
+		/// <summary>
+		/// Creates the folder, with its parents, when it is missing; a failure names the folder.
+		/// </summary>
+
+		public static void CreateDirectory(string path, IWin32Window owner, string name)
+		{
+			if (Directory.Exists(path)) return;
+			try
+			{
+				Directory.CreateDirectory(path);
+			}
+			catch (Exception e)
+			{
+				throw new IOException(name + " (" + path + "): " + e.Message, e);
+			}
+		}
+	}
 
 	/// <summary>
 	/// Деятелинатор для инициализатора PCEventHandler

@@ -5,6 +5,7 @@ using System.IO;
 using WordReportGenerator.Properties;
 using System.Windows.Forms;
 
+using Word = Microsoft.Office.Interop.Word;
 using Office = Microsoft.Office.Core;
 
 namespace WordReportGenerator
@@ -37,6 +38,35 @@ namespace WordReportGenerator
 			m_DelegateLoadDocument = new DelegateLoadDocument(LoadDocument);
 			m_EventStopThread = new ManualResetEvent(false);
 			m_EventThreadStopped = new ManualResetEvent(false);
+		}
+
+		/// <summary>
+		/// Starts Word once, hooks its Quit event and adds the program's command bar with the Open,
+		/// Save and Generate buttons.
+		/// </summary>
+		public void InitWord()
+		{
+			if (wd == null)
+			{
+				wd = new Word.ApplicationClass();
+				((Word.ApplicationEvents4_Event)wd).Quit += new Word.ApplicationEvents4_QuitEventHandler(OnQuit);
+
+				oCommandBars = (Office.CommandBars)wd.CommandBars;
+				AddInCommandBar = oCommandBars.Add("WordReportGenerator", Office.MsoBarPosition.msoBarTop, false, true);
+				AddInCommandBar.Visible = true;
+
+				AddInOpen = (Office.CommandBarButton)AddInCommandBar.Controls.Add(Office.MsoControlType.msoControlButton, missing, missing, missing, true);
+				AddInOpen.Caption = "Open";
+				AddInOpen.Click += new Office._CommandBarButtonEvents_ClickEventHandler(AddInOpen_click);
+
+				AddInSave = (Office.CommandBarButton)AddInCommandBar.Controls.Add(Office.MsoControlType.msoControlButton, missing, missing, missing, true);
+				AddInSave.Caption = "Save";
+				AddInSave.Click += new Office._CommandBarButtonEvents_ClickEventHandler(AddInSave_click);
+
+				AddInGenerate = (Office.CommandBarButton)AddInCommandBar.Controls.Add(Office.MsoControlType.msoControlButton, missing, missing, missing, true);
+				AddInGenerate.Caption = "Generate";
+				AddInGenerate.Click += new Office._CommandBarButtonEvents_ClickEventHandler(AddInGenerate_click);
+			}
 		}
 
 		private void OnQuit()

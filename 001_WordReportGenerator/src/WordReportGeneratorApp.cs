@@ -5,6 +5,15 @@ using System.Windows.Forms;
 
 namespace WordReportGenerator
 {
+	static class Program
+	{
+		[STAThread]
+		static void Main()
+		{
+			Application.Run(new VELLATRO());
+		}
+	}
+
 	#region PropertySorter
 	/// <summary>
 	/// Orders a property grid's properties by PropertyOrderAttribute; properties without it get
@@ -67,6 +76,31 @@ namespace WordReportGenerator
 			{
 				return this._order;
 			}
+		}
+	}
+
+	public class PropertyOrderPair : IComparable
+	{
+		private int _order;
+		private string _name;
+
+		public string Name
+		{
+			get
+			{
+				return _name;
+			}
+		}
+
+		public PropertyOrderPair(string name, int order)
+		{
+			_order = order;
+			_name = name;
+		}
+
+		public int CompareTo(object obj)
+		{
+			return _order.CompareTo(((PropertyOrderPair)obj)._order);
 		}
 	}
 	#endregion PropertySorter

@@ -17,7 +17,7 @@ namespace WordReportGenerator.Properties
         
         [global::System.Configuration.UserScopedSettingAttribute()]
         [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
-        [global::System.Configuration.DefaultSettingValueAttribute("Data Source=dbhost.example\\SQLEXPRESS;Initial Catalog=ds;Integrated Security=True")]
+        [global::System.Configuration.DefaultSettingValueAttribute("Data Source=127.0.0.1,14330;Initial Catalog=ds;User ID=sa;Password=sa")]
         public string SQLConnectionString {
             get {
                 return ((string)(this["SQLConnectionString"]));
