@@ -39,7 +39,7 @@ namespace Tests
 			psi.UseShellExecute = false;
 			psi.RedirectStandardOutput = true;
 			server = Process.Start(psi);
-			server.StandardOutput.ReadLine();
+			while (!server.StandardOutput.ReadLine().StartsWith("listening")) { }
 			ConnectionString = "Data Source=127.0.0.1," + port + ";Initial Catalog=ds;User ID=sa;Password=sa";
 			ApplicationSettingsBase settings = (ApplicationSettingsBase)typeof(VELLATRO).Assembly.GetType("WordReportGenerator.Properties.Settings").GetProperty("Default").GetValue(null);
 			settings["SQLConnectionString"] = ConnectionString;

@@ -85,7 +85,7 @@ namespace Tests
 			Assert.Equal(1, Count("title = 'New'"));
 
 			DataGridView gv = (DataGridView)Screen.Field(form, "gv");
-			Assert.Equal(3, gv.Rows.Count);
+			Assert.Equal(2, gv.Rows.Count);
 			gv.CurrentCell = gv.Rows[VELLATRO.dal.bs_wordreports.Find("title", "Orders")].Cells["Title"];
 			Screen.Click(form, "bindingNavigatorDeleteItem");
 			Assert.Equal("New", VELLATRO.dal.cwordreports["title"]);
@@ -221,6 +221,25 @@ namespace Tests
 				if (c is TextBox) c.Text = text;
 				foreach (Control b in c.Controls) if (b.Text == button) ((Button)b).PerformClick();
 			}
+		}
+	}
+
+	public class PathCreationEngineTests
+	{
+		[Fact]
+		public void CreatesMissingFoldersAndNamesTheOneItCannot()
+		{
+			string root = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString());
+			string nested = Path.Combine(root, "a", "b");
+			PathCreationEngine.CreateDirectory(nested, null, "CommonDataPath");
+			Assert.True(Directory.Exists(nested));
+
+			string file = Path.Combine(root, "file");
+			File.WriteAllText(file, "");
+			string blocked = Path.Combine(file, "sub");
+			Exception e = Assert.ThrowsAny<Exception>(() => PathCreationEngine.CreateDirectory(blocked, null, "CommonDataPath"));
+			Assert.Contains(blocked, e.Message);
+			Directory.Delete(root, true);
 		}
 	}
 }

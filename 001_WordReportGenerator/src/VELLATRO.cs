@@ -255,6 +255,8 @@ namespace WordReportGenerator
             // 
             // gv
             // 
+            // Rows are added with the navigator's Add new: Mono's grid fails on its own new-row line.
+            this.gv.AllowUserToAddRows = false;
             this.gv.AllowUserToOrderColumns = true;
             this.gv.AutoSizeColumnsMode = DataGridViewAutoSizeColumnsMode.Fill;
             this.gv.ColumnHeadersHeightSizeMode = DataGridViewColumnHeadersHeightSizeMode.AutoSize;

@@ -49,8 +49,6 @@ namespace Microsoft.Office.Core
 		{
 		}
 
-		public int Count { get { return controls.Count; } }
-
 		/// <summary>
 		/// Adds a button at the end of the bar; only msoControlButton is supported.
 		/// </summary>

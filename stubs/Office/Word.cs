@@ -295,11 +295,6 @@ namespace Microsoft.Office.Interop.Word
 			return alias;
 		}
 
-		public string get_Location(bool AllUsers)
-		{
-			return location;
-		}
-
 		/// <summary>
 		/// Removes the namespace from the Schema Library.
 		/// </summary>
