@@ -196,6 +196,10 @@ namespace Tests
 			string report = word.ActiveDocument.Content.get_XML(false);
 			Assert.Matches("Order list.*1.*Ann.*2.*Bob", report);
 			Assert.Equal(1, word.Documents.Count);
+
+			engine.btn_newtemplate_Click(null, EventArgs.Empty);
+			Assert.DoesNotContain("Order", word.ActiveDocument.Content.get_XML(false));
+			Assert.Equal(1, word.ActiveDocument.XMLSchemaReferences.Count);
 			Assert.Empty(screen.Messages);
 		}
 
