@@ -4,6 +4,7 @@ using System.Configuration;
 using System.Data.SqlClient;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Reflection;
@@ -93,7 +94,7 @@ namespace Tests
 			timer.Interval = 50;
 			timer.Tick += delegate
 			{
-				foreach (Form f in Copy())
+				foreach (Form f in Application.OpenForms.Cast<Form>().ToArray())
 				{
 					if (!f.Visible || !f.Modal) continue;
 					if (f.GetType().Name == "MessageBoxForm")
@@ -110,13 +111,6 @@ namespace Tests
 				}
 			};
 			timer.Start();
-		}
-
-		static Form[] Copy()
-		{
-			Form[] forms = new Form[Application.OpenForms.Count];
-			for (int i = 0; i < forms.Length; i++) forms[i] = Application.OpenForms[i];
-			return forms;
 		}
 
 		public static object Field(object o, string name)

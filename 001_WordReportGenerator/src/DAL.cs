@@ -46,14 +46,9 @@ namespace WordReportGenerator
 			}
 			// Mono's grid does not follow the row events of a reload, so a reload is announced once,
 			// as a reset, when it is done.
-			if (!init_wordreports) bs_wordreports.RaiseListChangedEvents = false;
+			else bs_wordreports.RaiseListChangedEvents = false;
 			dt_wordreports.Clear();
 			dt_wordreports.Load(dm.SelectWordreports(0).CreateDataReader());
-			if (!init_wordreports)
-			{
-				bs_wordreports.RaiseListChangedEvents = true;
-				bs_wordreports.ResetBindings(false);
-			}
 			if (init_wordreports)
 			{
 				// временно для реализации add, update, delete
@@ -67,6 +62,11 @@ namespace WordReportGenerator
 				bs_wordreports.PositionChanged += new EventHandler(bs_wordreports_PositionChanged);
 				bs_wordreports.ListChanged += new ListChangedEventHandler(bs_wordreports_ListChanged);
 				init_wordreports = false;
+			}
+			else
+			{
+				bs_wordreports.RaiseListChangedEvents = true;
+				bs_wordreports.ResetBindings(false);
 			}
 		}
 
