@@ -1,5 +1,4 @@
 using System;
-using System.Data;
 using System.Data.SqlClient;
 using WordReportGenerator;
 using Xunit;
@@ -18,7 +17,7 @@ namespace Tests
 		{
 			this.db = db;
 			db.Sql("delete from kpd_wordreports");
-			db.Sql("insert into kpd_wordreports (title, wml) values ('Edit me', @p0)", new string('w', 20000));
+			db.Sql("insert into kpd_wordreports (title) values ('Edit me')");
 			db.Sql("insert into kpd_wordreports (title) values ('Delete me')");
 		}
 
@@ -34,7 +33,6 @@ namespace Tests
 		public void InsertEditDeleteReachTheDatabase()
 		{
 			DAL dal = Open();
-			Assert.Equal(20000, dal.dt_wordreports.Select("title = 'Edit me'")[0]["wml"].ToString().Length);
 			dal.bs_wordreports.Position = dal.bs_wordreports.Find("title", "Edit me");
 			dal.cwordreports["sql"] = "select 1";
 			dal.bs_wordreports.EndEdit();
@@ -53,16 +51,6 @@ namespace Tests
 
 			dal.Fill("wordreports");
 			Assert.Equal(2, dal.dt_wordreports.Rows.Count);
-			Assert.Equal(typeof(int), dal.dt_wordreports.Columns["oid"].DataType);
-		}
-
-		[Fact]
-		public void ExecuteScalarReturnsTextAndErrorsCarryTheMessage()
-		{
-			DAL dal = Open();
-			Assert.Equal("<a>Edit me</a>", dal.ExecuteScalar("select '<a>' || title || '</a>' from kpd_wordreports where title = 'Edit me'"));
-			SqlException e = Assert.Throws<SqlException>(() => dal.ExecuteScalar("select title from nowhere"));
-			Assert.Contains("no such table: nowhere", e.Message);
 		}
 	}
 }

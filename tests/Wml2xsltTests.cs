@@ -1,5 +1,6 @@
 namespace Tests {
     using System;
+    using System.Collections.Generic;
     using System.IO;
     using System.Text;
     using System.Xml;
@@ -14,11 +15,7 @@ namespace Tests {
             return "<?xml version=\"1.0\" encoding=\"UTF-8\" standalone=\"yes\"?>" +
                    "<?mso-application progid=\"Word.Document\"?>" +
                    "<w:wordDocument xmlns:w=\"" + W + "\" xmlns:o=\"urn:schemas-microsoft-com:office:office\"" +
-                   " xmlns:ns0=\"urn:orders\"><w:docPr/><w:body>" + body + "<w:sectPr/></w:body></w:wordDocument>";
-        }
-
-        private static string Run(string text) {
-            return "<w:r><w:t>" + text + "</w:t></w:r>";
+                   " xmlns:ns0=\"urn:hr\"><w:docPr/><w:body>" + body + "<w:sectPr/></w:body></w:wordDocument>";
         }
 
         // the same calls as VELLATROEngine.GetXslt
@@ -30,43 +27,59 @@ namespace Tests {
             return sb.ToString();
         }
 
-        [Fact]
-        public void ConvertsTemplateAndLaysOutEveryRecord() {
-            string wml = Template("<ns0:Orders><w:p>" + Run("Orders") + "</w:p><w:p><ns0:Order>" + Run("Order ") +
-                                  "<ns0:Id>" + Run("1") + "</ns0:Id>" + Run(": ") +
-                                  "<ns0:Customer>" + Run("Ann") + "</ns0:Customer></ns0:Order></w:p></ns0:Orders>");
-            string xslt = GetXslt(wml, "urn:orders");
+        // The report's body as text: each paragraph, and each table as its rows of cells.
+        private static string Layout(string report) {
+            XmlDocument doc = new XmlDocument();
+            doc.LoadXml(report);
+            XmlNamespaceManager nsmgr = new XmlNamespaceManager(doc.NameTable);
+            nsmgr.AddNamespace("w", W);
+            List<string> parts = new List<string>();
+            foreach (XmlNode n in doc.SelectNodes("//w:body//w:p[not(ancestor::w:tbl)] | //w:body//w:tbl", nsmgr)) {
+                if (n.LocalName == "p") {
+                    parts.Add(n.InnerText);
+                    continue;
+                }
+                List<string> rows = new List<string>();
+                foreach (XmlNode tr in n.SelectNodes(".//w:tr", nsmgr)) {
+                    List<string> cells = new List<string>();
+                    foreach (XmlNode tc in tr.SelectNodes("w:tc", nsmgr)) cells.Add(tc.InnerText);
+                    rows.Add(string.Join(",", cells));
+                }
+                parts.Add("table: " + string.Join(" / ", rows));
+            }
+            return string.Join(" | ", parts);
+        }
+
+        // What repeats is what the record's element encloses: the paragraph around which it is
+        // tagged, the row inside the one table, or its inline content inside the one paragraph.
+        [Theory]
+        [InlineData("<w:p><w:r><w:t>Staff</w:t></w:r></w:p><ns0:Person><w:p><ns0:Name><w:r><w:t>N</w:t></w:r></ns0:Name>" +
+                    "<w:r><w:t>: </w:t></w:r><ns0:Role><w:r><w:t>R</w:t></w:r></ns0:Role></w:p></ns0:Person>",
+                    "Staff | Ann: cook | Bob: driver")]
+        [InlineData("<w:tbl><w:tblPr/><w:tr><w:tc><w:p><w:r><w:t>NAME</w:t></w:r></w:p></w:tc><w:tc><w:p><w:r><w:t>ROLE</w:t></w:r></w:p></w:tc></w:tr>" +
+                    "<ns0:Person><w:tr><w:tc><w:p><ns0:Name><w:r><w:t>N</w:t></w:r></ns0:Name></w:p></w:tc>" +
+                    "<w:tc><w:p><ns0:Role><w:r><w:t>R</w:t></w:r></ns0:Role></w:p></w:tc></w:tr></ns0:Person></w:tbl>",
+                    "table: NAME,ROLE / Ann,cook / Bob,driver")]
+        [InlineData("<w:p><w:r><w:t>Team: </w:t></w:r><ns0:Person><ns0:Name><w:r><w:t>N</w:t></w:r></ns0:Name><w:r><w:t>; </w:t></w:r></ns0:Person></w:p>",
+                    "Team: Ann; Bob; ")]
+        public void RepeatsWhatTheRecordEncloses(string body, string expected) {
+            string xslt = GetXslt(Template("<ns0:Staff>" + body + "</ns0:Staff>"), "urn:hr");
 
             XslCompiledTransform transform = new XslCompiledTransform();
             transform.Load(XmlReader.Create(new StringReader(xslt)));
-            string data = "<Orders xmlns=\"urn:orders\">" +
-                          "<Order><Id>1</Id><Customer>Ann</Customer></Order>" +
-                          "<Order><Id>2</Id><Customer>Bob</Customer></Order>" +
-                          "<Order><Id>3</Id><Customer>Cid</Customer></Order></Orders>";
+            string data = "<Staff xmlns=\"urn:hr\"><Person><Name>Ann</Name><Role>cook</Role></Person>" +
+                          "<Person><Name>Bob</Name><Role>driver</Role></Person></Staff>";
             StringWriter output = new StringWriter();
             transform.Transform(XmlReader.Create(new StringReader(data)), null, output);
-
-            XmlDocument doc = new XmlDocument();
-            doc.LoadXml(output.ToString());
-            XmlNamespaceManager nsmgr = new XmlNamespaceManager(doc.NameTable);
-            nsmgr.AddNamespace("w", W);
-            Assert.Equal("wordDocument", doc.DocumentElement.LocalName);
-            XmlNodeList paras = doc.SelectNodes("/w:wordDocument/w:body//w:p", nsmgr);
-            string[] texts = new string[paras.Count];
-            for (int i = 0; i < paras.Count; i++) {
-                texts[i] = "";
-                foreach (XmlNode t in paras[i].SelectNodes(".//w:t", nsmgr)) {
-                    texts[i] += t.InnerText;
-                }
-            }
-            Assert.Equal(new[] { "Orders", "Order 1: Ann", "Order 2: Bob", "Order 3: Cid" }, texts);
+            Assert.Equal(expected, Layout(output.ToString()));
         }
 
         [Fact]
         public void TemplateWithoutCustomMarkupThrows() {
-            string wml = Template("<w:p>" + Run("Just text") + "</w:p>");
-            Exception e = Assert.ThrowsAny<Exception>(() => GetXslt(wml, "urn:orders"));
-            Assert.False(string.IsNullOrEmpty(e.Message));
+            string wml = Template("<w:p><w:r><w:t>Just text</w:t></w:r></w:p>");
+            Exception e = Assert.ThrowsAny<Exception>(() => GetXslt(wml, "urn:hr"));
+            Assert.Equal("No custom XML markup found: the WordprocessingML template must hold XML elements of a user " +
+                         "namespace (urn:hr) to generate an XSL transform.", e.Message);
         }
     }
 }

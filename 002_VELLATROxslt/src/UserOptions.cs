@@ -16,8 +16,8 @@ namespace VELLATRO.xslt {
         private bool m_dbinding = false;
         // When false, XmlProcessor ends the process on some warnings (Environment.Exit).
         private bool m_alwaysGenerateXslt = false;
-        private string m_inFile;
-        private string m_outFile;
+        private string m_inFile = null;
+        private string m_outFile = null;
         // namespace URI -> prefix; XmlProcessor fills in the prefix it finds in the document
         private Hashtable m_userNS = new Hashtable();
         // template element name (as in the match, e.g. "ns0:Order") -> bool
@@ -25,47 +25,38 @@ namespace VELLATRO.xslt {
 
         public bool MixedContent {
             get { return m_mixedContent; }
-            set { m_mixedContent = value; }
         }
 
         public bool NSAll {
             get { return m_nsAll; }
-            set { m_nsAll = value; }
         }
 
         public bool Verbose {
             get { return m_verbose; }
-            set { m_verbose = value; }
         }
 
         public bool DBinding {
             get { return m_dbinding; }
-            set { m_dbinding = value; }
         }
 
         public bool AlwaysGenerateXSLT {
             get { return m_alwaysGenerateXslt; }
-            set { m_alwaysGenerateXslt = value; }
         }
 
         public string InFile {
             get { return m_inFile; }
-            set { m_inFile = value; }
         }
 
         public string OutFile {
             get { return m_outFile; }
-            set { m_outFile = value; }
         }
 
         public Hashtable UserNS {
             get { return m_userNS; }
-            set { m_userNS = value != null ? value : new Hashtable(); }
         }
 
         public Hashtable SeedOrdered {
             get { return m_seedOrdered; }
-            set { m_seedOrdered = value != null ? value : new Hashtable(); }
         }
     }
 }

@@ -41,13 +41,6 @@ namespace VELLATRO.xslt {
         /// step fails.
         /// </summary>
         public void Execute(XmlReader wordml, XmlWriter xslt, string namespaceUri) {
-            if (wordml == null) {
-                throw new ArgumentNullException("wordml");
-            }
-            if (xslt == null) {
-                throw new ArgumentNullException("xslt");
-            }
-
             UserOptions options = new UserOptions();
             if (namespaceUri != null && namespaceUri.Length > 0) {
                 // the prefix is filled in by XmlProcessor from the document's declarations

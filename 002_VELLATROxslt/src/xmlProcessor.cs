@@ -459,7 +459,7 @@ namespace VELLATRO.xslt {
             // Stops at m_UserRoot so the document root's own wrapper is never pulled into a
             // template.
             while (ParentNode != m_UserRoot && ParentNode.ParentNode != null
-                   && !IsSlurpingBoundary(ParentNode) && IsPureFormatting(ParentNode.ParentNode, thisNode)) {
+                   && !IsSlurpingBoundary(ParentNode.ParentNode) && IsPureFormatting(ParentNode.ParentNode, thisNode)) {
                 ParentNode = ParentNode.ParentNode;
             }
 
@@ -1046,7 +1046,7 @@ namespace VELLATRO.xslt {
 
         /// <summary>
         /// Like the one-argument overload, but the node itself must not be user markup and
-        /// exemptNode and its descendants are skipped.
+        /// exemptNode is skipped; its descendants are still checked.
         /// </summary>
         private bool IsPureFormatting(XmlNode node, XmlNode exemptNode) {
             if (m_userns.Contains(node.NamespaceURI)) {
@@ -1062,7 +1062,7 @@ namespace VELLATRO.xslt {
 
             while (que.Count > 0) {
                 node = (XmlNode) que.Dequeue();
-                if (node != exemptNode && !IsDescendantOf(exemptNode, node) && (m_userns.Contains(node.NamespaceURI) ||
+                if (node != exemptNode && (m_userns.Contains(node.NamespaceURI) ||
                                            IsApplyTemplates(node) && !
                                                                      GetNameFromApplyTemplate(node).Equals("text()"))) {
                     // Return false if a non-leaf or non-XSLT schema element was found in the traversal

@@ -1,9 +1,8 @@
 // Stand-in for the Office command bars (Microsoft.Office.Core) of Microsoft Word 2003 without
-// COM, beside the Word stand-in that holds documents as WordprocessingML text. It has only the
-// members WordApp calls, with the names and signatures of Office's interop assembly;
-// CommandBarButton.Execute raises Click as a person's click does.
+// COM, beside the Word stand-in that holds documents as WordprocessingML text. It has the members
+// WordApp calls, with the names and signatures of Office's interop assembly, plus what a test uses
+// to act as the person at Word: CommandBarButton.Execute, which raises Click as a click does.
 using System;
-using System.Collections.Generic;
 
 namespace Microsoft.Office.Core
 {
@@ -43,8 +42,6 @@ namespace Microsoft.Office.Core
 
 	public class CommandBarControls
 	{
-		private readonly List<CommandBarControl> controls = new List<CommandBarControl>();
-
 		internal CommandBarControls()
 		{
 		}
@@ -58,9 +55,7 @@ namespace Microsoft.Office.Core
 			{
 				throw new NotSupportedException("The Office stand-in adds only msoControlButton.");
 			}
-			CommandBarButton button = new CommandBarButton();
-			controls.Add(button);
-			return button;
+			return new CommandBarButton();
 		}
 	}
 

@@ -1,7 +1,8 @@
 // Stand-in for Microsoft Word 2003 (Microsoft.Office.Interop.Word) without COM: a plain
-// in-process application that holds each document as WordprocessingML (WordML) text. It has only
-// the members WordApp calls, with the names and signatures of Word's interop assembly, plus
-// ApplicationClass.Running so a test can reach the running Word as a person at the keyboard would.
+// in-process application that holds each document as WordprocessingML (WordML) text. It has the
+// members WordApp calls, with the names and signatures of Word's interop assembly, plus what a test
+// uses to act as the person at Word: ApplicationClass.Running, Document.Content (read and edit the
+// WordML) and the attached schema references (Count, enumeration, NamespaceURI, Location).
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -31,14 +32,12 @@ namespace Microsoft.Office.Interop.Word
 
 	/// <summary>
 	/// A running Word. As in the interop assembly, the Quit event is reached through
-	/// ApplicationEvents4_Event, since the class's own Quit is the method.
+	/// ApplicationEvents4_Event; this stand-in has no window to close, so it never quits.
 	/// </summary>
 	public class ApplicationClass : ApplicationEvents4_Event
 	{
-		private ApplicationEvents4_QuitEventHandler quit;
-
 		/// <summary>
-		/// The Word started last and not quit yet, or null.
+		/// The Word started last, or null.
 		/// </summary>
 		public static ApplicationClass Running { get; private set; }
 
@@ -70,18 +69,8 @@ namespace Microsoft.Office.Interop.Word
 
 		event ApplicationEvents4_QuitEventHandler ApplicationEvents4_Event.Quit
 		{
-			add { quit += value; }
-			remove { quit -= value; }
-		}
-
-		/// <summary>
-		/// Closes every document, raises the Quit event and leaves Running empty.
-		/// </summary>
-		public void Quit(ref object SaveChanges, ref object OriginalFormat, ref object RouteDocument)
-		{
-			Documents.Close(ref SaveChanges, ref OriginalFormat, ref RouteDocument);
-			if (quit != null) quit();
-			if (Running == this) Running = null;
+			add { }
+			remove { }
 		}
 	}
 
