@@ -17,7 +17,6 @@ namespace WordReportGenerator {
 
 		public static void CreateDirectory(string path, IWin32Window owner, string name)
 		{
-			if (Directory.Exists(path)) return;
 			try
 			{
 				Directory.CreateDirectory(path);
