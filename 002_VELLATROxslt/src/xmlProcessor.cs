@@ -837,8 +837,15 @@ namespace VELLATRO.xslt {
             ArrayList selectsOfRemovedNodes = new ArrayList();
 
             if ((m_options.DBinding) && IsPureUserNodes(thisNode)) {
-                // Removed nodes from document, we should add back in just the w:t[@Grab]'s children
+                // The children are looped over as a copy, because the recursion takes a child out
+                // of thisNode, which would end a loop over the live list.
+                ArrayList children = new ArrayList();
                 foreach (XmlNode child in thisNode.ChildNodes) {
+                    children.Add(child);
+                }
+
+                // Removed nodes from document, we should add back in just the w:t[@Grab]'s children
+                foreach (XmlNode child in children) {
                     if (m_userns.Contains(child.NamespaceURI)) {
                         ArrayList templatesToCreate = new ArrayList();
                         string newxpathToHere = xpathToHere + "/" + child.Name;
