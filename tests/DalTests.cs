@@ -1,5 +1,6 @@
 using System;
 using System.Data.SqlClient;
+using Mono.Data.Sqlite;
 using WordReportGenerator;
 using Xunit;
 
@@ -51,6 +52,37 @@ namespace Tests
 
 			dal.Fill("wordreports");
 			Assert.Equal(2, dal.dt_wordreports.Rows.Count);
+		}
+
+		[Fact]
+		public void DeletesGoOnPastOneThatFails()
+		{
+			db.Sql("insert into kpd_wordreports (title) values ('Locked')");
+			// the stand-in splits its SQL at each ';', so the trigger goes straight into its SQLite file
+			using (SqliteConnection file = new SqliteConnection("Data Source=" + db.DatabaseFile))
+			{
+				file.Open();
+				new SqliteCommand("create trigger locked before delete on kpd_wordreports when old.title = 'Locked' begin select raise(abort, 'the row is locked'); end", file).ExecuteNonQuery();
+			}
+			try
+			{
+				DAL dal = Open();
+				using (Screen screen = new Screen())
+				{
+					foreach (string title in new[] { "Locked", "Delete me" })
+					{
+						dal.bs_wordreports.Position = dal.bs_wordreports.Find("title", title);
+						dal.bs_wordreports.RemoveCurrent();
+					}
+					dal.Update("wordreports");
+					Assert.Contains(screen.Messages, m => m.Contains("the row is locked"));
+				}
+				Assert.Equal(0, Convert.ToInt32(db.Sql("select count(*) from kpd_wordreports where title = 'Delete me'")));
+			}
+			finally
+			{
+				db.Sql("drop trigger locked");
+			}
 		}
 	}
 }

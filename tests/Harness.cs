@@ -26,7 +26,7 @@ namespace Tests
 		public static readonly string Root = FindRoot();
 		public readonly string ConnectionString;
 		readonly Process server;
-		readonly string file = Path.GetTempFileName();
+		public readonly string DatabaseFile = Path.GetTempFileName();
 
 		public Database()
 		{
@@ -34,9 +34,9 @@ namespace Tests
 			l.Start();
 			int port = ((IPEndPoint)l.LocalEndpoint).Port;
 			l.Stop();
-			File.Delete(file);
+			File.Delete(DatabaseFile);
 			string dll = Directory.GetFiles(Path.Combine(Root, "stubs", "SqlServer", "bin"), "SqlServer.dll", SearchOption.AllDirectories)[0];
-			ProcessStartInfo psi = new ProcessStartInfo("dotnet", "\"" + dll + "\" " + port + " \"" + file + "\" \"" + Path.Combine(Root, "001_WordReportGenerator", "src", "kpd_wordreports.sql") + "\"");
+			ProcessStartInfo psi = new ProcessStartInfo("dotnet", "\"" + dll + "\" " + port + " \"" + DatabaseFile + "\" \"" + Path.Combine(Root, "001_WordReportGenerator", "src", "kpd_wordreports.sql") + "\"");
 			psi.UseShellExecute = false;
 			psi.RedirectStandardOutput = true;
 			server = Process.Start(psi);
@@ -70,7 +70,7 @@ namespace Tests
 		public void Dispose()
 		{
 			server.Kill();
-			File.Delete(file);
+			File.Delete(DatabaseFile);
 		}
 	}
 

@@ -150,6 +150,23 @@ namespace Tests
 			};
 			Screen.Click(form, "toolStripButton3");
 			Assert.Equal(Sql, engine.sql);
+
+			// the XML box opens empty: Save & Quit keeps the engine's XML, and the same SQL its template
+			Set("wml", Template);
+			screen.OnDialog = f => Screen.Click(f, "btn_OK");
+			Screen.Click(form, "toolStripButton3");
+			Assert.Contains("<Customer>Ann</Customer>", engine.xml);
+			Assert.Equal(Template, Stored("wml"));
+
+			// shown from here, so that the messages of a failing query are answered
+			object value = engine;
+			using (SqlExecutor f = new SqlExecutor(ref value))
+			{
+				f.Show();
+				((RichTextBox)Screen.Field(f, "sql_box")).Text = "select x from nowhere";
+				Screen.Click(f, "btn_xml");
+			}
+			Assert.Contains(screen.Messages, m => m.Contains("no such table: nowhere"));
 		}
 
 		[Fact]

@@ -111,38 +111,47 @@ namespace WordReportGenerator
 		public void Update(string dataMember)
 		{
 			// Keeps one connection open across all inserts and updates, then restores auto close
-			// before the deletes.
+			// before the deletes, also when an insert or update fails.
 			dm.AutoCloseConnection = false;
-			foreach (DataRowView dRow in bs_wordreports)
-			{
-				// A row flagged both Ins and Upd is only inserted, which already writes all its
-				// current values.
-				if (!dRow["Ins"].Equals(DBNull.Value) && (byte)(dRow["Ins"]) == 1)
-				{
-					oid = -1;
-					dm.InsertUpdateWordreports(ref oid, dRow["isupdate"], dRow["sql"].ToString(), dRow["title"].ToString(), dRow["wml"].ToString(), dRow["xmlalias"].ToString(), dRow["xmlfilename"].ToString(), dRow["xmlns"].ToString(), dRow["xsd"].ToString(), dRow["xslt"].ToString());
-					// Writes back the key the database assigned so later updates and deletes
-					// target the right row.
-					dRow["oid"] = oid;
-					dRow["Ins"] = 0;
-				}
-				else if (!dRow["Upd"].Equals(DBNull.Value) && (byte)(dRow["Upd"]) == 1)
-				{
-					oid = (int)dRow["oid"];
-					dm.InsertUpdateWordreports(ref oid, dRow["isupdate"], dRow["sql"].ToString(), dRow["title"].ToString(), dRow["wml"].ToString(), dRow["xmlalias"].ToString(), dRow["xmlfilename"].ToString(), dRow["xmlns"].ToString(), dRow["xsd"].ToString(), dRow["xslt"].ToString());
-					dRow["Upd"] = 0;
-				}
-			}
-			dm.AutoCloseConnection = true;
 			try
 			{
-				// A failing delete stops the rest of the loop, yet the list is cleared afterwards,
-				// so unprocessed deletes are dropped.
-				foreach (int oid in del_wordreports) dm.DeleteWordreports(oid);
+				foreach (DataRowView dRow in bs_wordreports)
+				{
+					// A row flagged both Ins and Upd is only inserted, which already writes all its
+					// current values.
+					if (!dRow["Ins"].Equals(DBNull.Value) && (byte)(dRow["Ins"]) == 1)
+					{
+						oid = -1;
+						dm.InsertUpdateWordreports(ref oid, dRow["isupdate"], dRow["sql"].ToString(), dRow["title"].ToString(), dRow["wml"].ToString(), dRow["xmlalias"].ToString(), dRow["xmlfilename"].ToString(), dRow["xmlns"].ToString(), dRow["xsd"].ToString(), dRow["xslt"].ToString());
+						// Writes back the key the database assigned so later updates and deletes
+						// target the right row.
+						dRow["oid"] = oid;
+						dRow["Ins"] = 0;
+					}
+					else if (!dRow["Upd"].Equals(DBNull.Value) && (byte)(dRow["Upd"]) == 1)
+					{
+						oid = (int)dRow["oid"];
+						dm.InsertUpdateWordreports(ref oid, dRow["isupdate"], dRow["sql"].ToString(), dRow["title"].ToString(), dRow["wml"].ToString(), dRow["xmlalias"].ToString(), dRow["xmlfilename"].ToString(), dRow["xmlns"].ToString(), dRow["xsd"].ToString(), dRow["xslt"].ToString());
+						dRow["Upd"] = 0;
+					}
+				}
 			}
-			catch (Exception ex)
+			finally
 			{
-				MessageBox.Show(ex.Message);
+				dm.AutoCloseConnection = true;
+			}
+			// A failing delete is reported and the rest still run; the list is cleared afterwards,
+			// so a row whose delete failed comes back with the next Fill.
+			foreach (int oid in del_wordreports)
+			{
+				try
+				{
+					dm.DeleteWordreports(oid);
+				}
+				catch (Exception ex)
+				{
+					MessageBox.Show(ex.Message);
+				}
 			}
 			del_wordreports.Clear();
 		}

@@ -174,6 +174,7 @@ namespace WordReportGenerator
             {
 
             }
+            f.Dispose();
         }
 
         #endregion

@@ -67,6 +67,7 @@ namespace WordReportGenerator {
 		{		
 			get{return _sql;}
 			set{
+				bool changed = _sql != value;
 				_sql = value;
 				// Runs before GetXsd because GetXsd names its schema file from _xmlSchemaFileName.
 				if(autoset)autoSetProperties();
@@ -76,9 +77,9 @@ namespace WordReportGenerator {
 				GetXml();
 				GetXsd();
 				isupdate = true;
-				// Clearing wml also clears xslt, since a template built for the old query no
-				// longer matches its data.
-				wml = string.Empty;
+				// A changed query clears wml, which also clears xslt, since a template built for the
+				// old query no longer matches its data; the same query keeps the template.
+				if(changed) wml = string.Empty;
 				xslt = string.Empty;
 			}
 		}
@@ -280,8 +281,8 @@ namespace WordReportGenerator {
 		{
 			if(c!=null)
 			{
-				// Only wml and xslt call Update at once; the other fields are only committed to
-				// the row by EndEdit.
+				// Only wml and xslt call Update at once, after EndEdit has committed them to the
+				// row; the other fields are only committed to the row by EndEdit.
 				if(e.PropertyName=="title")
 					_c[e.PropertyName] = _title;
 				else if(e.PropertyName=="sql")
@@ -291,11 +292,13 @@ namespace WordReportGenerator {
 				else if(e.PropertyName=="wml")
 				{
 					_c[e.PropertyName] = _wml;
+					VELLATRO.dal.bs_wordreports.EndEdit();
 					VELLATRO.dal.Update("wordreports");
 				}
 				else if(e.PropertyName=="xslt")
 				{
 					_c[e.PropertyName] = _xslt;
+					VELLATRO.dal.bs_wordreports.EndEdit();
 					VELLATRO.dal.Update("wordreports");
 				}
 				else if(e.PropertyName == "xmlSchemaName")

@@ -117,8 +117,10 @@ namespace WordReportGenerator
 					throw new ValidDocumentException();
 				}
 			}
-			catch
+			catch (Exception e)
 			{
+				MessageBox.Show(e.Message);
+				return;
 			}
 
 			object bstrNamespace = engine.xmlSchemaName;

@@ -107,7 +107,7 @@ namespace WordReportGenerator
 
 	/// <summary>
 	/// Editor for the engine's SQL, XML and XSD; every button first copies the boxes back into the
-	/// engine, so edits survive even on a failed query.
+	/// engine, so edits survive even on a failed query. An empty XML box keeps the engine's XML.
 	/// </summary>
 	public class SqlExecutor : System.Windows.Forms.Form
 	{
@@ -160,9 +160,9 @@ namespace WordReportGenerator
 		private void btn_xml_click(object sender, EventArgs e)
 		{
 			save();
-			// ExecuteScalar returns only the first column of the first row; the query must yield
-			// the whole XML as one string value, and a non-string result makes the cast throw.
-			engine.xml = (string)VELLATRO.dal.ExecuteScalar(engine.sql);
+			// GetXml keeps only the first column of the first row; the query must yield the whole
+			// XML as one string value, and a failing query or a non-string result shows a message.
+			engine.GetXml();
 			update();
 		}
 
@@ -194,7 +194,7 @@ namespace WordReportGenerator
 		private void save()
 		{
 			engine.sql = sql_box.Text;
-			engine.xml = xml_box.Text;
+			if (xml_box.Text != String.Empty) engine.xml = xml_box.Text;
 			engine.xsd = xsd_box.Text;
 		}
 
