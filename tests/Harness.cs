@@ -36,7 +36,7 @@ namespace Tests
 			l.Stop();
 			File.Delete(DatabaseFile);
 			string dll = Directory.GetFiles(Path.Combine(Root, "stubs", "SqlServer", "bin"), "SqlServer.dll", SearchOption.AllDirectories)[0];
-			ProcessStartInfo psi = new ProcessStartInfo("dotnet", "\"" + dll + "\" " + port + " \"" + DatabaseFile + "\" \"" + Path.Combine(Root, "001_WordReportGenerator", "src", "kpd_wordreports.sql") + "\"");
+			ProcessStartInfo psi = new ProcessStartInfo("dotnet", "\"" + dll + "\" " + port + " \"" + DatabaseFile + "\" \"" + Path.Combine(Root, "WordReportGenerator", "src", "kpd_wordreports.sql") + "\"");
 			psi.UseShellExecute = false;
 			psi.RedirectStandardOutput = true;
 			server = Process.Start(psi);
