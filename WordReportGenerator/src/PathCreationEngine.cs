@@ -29,14 +29,14 @@ namespace WordReportGenerator {
 	}
 
 	/// <summary>
-	/// Деятелинатор для инициализатора PCEventHandler
+	/// Делегат для обработчика PCEventHandler
 	/// </summary>
 
 	public delegate void PathCreationEngineEventHandler(object sender, PathCreationEngineEventArgs e);
 	
 	
 	/// <summary>
-	/// Аргументы деятелинатора для инициализатора PCEventHandler
+	/// Аргументы делегата для обработчика PCEventHandler
 	/// </summary>
 
 	public class PathCreationEngineEventArgs : EventArgs
