@@ -10,7 +10,6 @@ using System.Drawing;
 using System.Drawing.Design;
 using System.ComponentModel;
 using System.Xml.Serialization;
-using Excel = System.Runtime.InteropServices.Marshal;
 using Word = Microsoft.Office.Interop.Word;
 using Office = Microsoft.Office.Core;
 
@@ -130,7 +129,7 @@ namespace WordReportGenerator
             pg.SelectedObject = engine;
             engine.pg = pg;
             engine.gv = gv;
-            this.Text = "Word Report Generator"; ;
+            this.Text = "Word Report Generator";
             // Setting Checked raises CheckedChanged, which copies the value to engine.autoset; cb
             // is hidden, so this is where autoset is turned on at startup.
             cb.Checked = true;
