@@ -51,7 +51,7 @@ namespace WordReportGenerator
 				wd = new Word.ApplicationClass();
 				((Word.ApplicationEvents4_Event)wd).Quit += new Word.ApplicationEvents4_QuitEventHandler(OnQuit);
 
-				oCommandBars = (Office.CommandBars)wd.CommandBars;
+				oCommandBars = wd.CommandBars;
 				AddInCommandBar = oCommandBars.Add("WordReportGenerator", Office.MsoBarPosition.msoBarTop, false, true);
 				AddInCommandBar.Visible = true;
 
@@ -83,7 +83,6 @@ namespace WordReportGenerator
 			{
 				try
 				{
-					missing = null;
 					wd.Documents.Close(ref missing, ref missing, ref missing);
 				}
 				catch
@@ -92,10 +91,9 @@ namespace WordReportGenerator
 			}
 
 			object filename = t_filename;
-			object confirmConversions = false;
-			object addToRecentFiles = 0;
+			object newTemplate = false;
+			object documentType = 0;
 			object visible = true;
-			object openAndRepair = true;
 			try
 			{
 				if (wd == null)
@@ -110,7 +108,7 @@ namespace WordReportGenerator
 				{
 					// Documents.Add uses the file as a template, giving a new unsaved document
 					// instead of opening the file itself.
-					document = wd.Documents.Add(ref filename, ref confirmConversions, ref addToRecentFiles, ref openAndRepair);
+					document = wd.Documents.Add(ref filename, ref newTemplate, ref documentType, ref visible);
 				}
 				if (document == null)
 				{
