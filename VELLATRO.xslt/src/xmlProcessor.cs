@@ -272,8 +272,7 @@ namespace VELLATRO.xslt {
             // Find all namespaced nodes
             string illegalpath = "//*[namespace-uri() = '" + ns + "']" +
                                  "|//@*[namespace-uri() ='" + ns + "']";
-            XmlNode rootnode = WordDocument;
-            foreach (XmlNode node in SelectNodesNoFail(rootnode, illegalpath, null)) {
+            foreach (XmlNode node in SelectNodesNoFail(WordDocument, illegalpath, null)) {
                 node.Prefix = prefix;
             }
 
@@ -992,7 +991,6 @@ namespace VELLATRO.xslt {
 
         // Checks to see if there are no user nodes among this node's descendants
         private bool IsLeafInUserNamespace(XmlNode node) {
-            ArrayList ret = new ArrayList();
             Queue que = new Queue();
 
             foreach (XmlNode child in node.ChildNodes) {
@@ -1027,7 +1025,6 @@ namespace VELLATRO.xslt {
         /// below it select text(). The node itself is not checked.
         /// </summary>
         private bool IsPureFormatting(XmlNode node) {
-            ArrayList ret = new ArrayList();
             Queue que = new Queue();
 
             foreach (XmlNode child in node.ChildNodes) {
@@ -1060,7 +1057,6 @@ namespace VELLATRO.xslt {
                 return false;
             }
 
-            ArrayList ret = new ArrayList();
             Queue que = new Queue();
 
             foreach (XmlNode child in node.ChildNodes) {
@@ -1266,9 +1262,7 @@ namespace VELLATRO.xslt {
                 }
                 else if (m_options.MixedContent && IsUserTextNode(node)) {
                     // create template with match = xpathToHere/text() and with the text itself
-                    string my_xpath = xpathToHere;
-                    my_xpath += "/text()";
-                    XmlNode newtemplate = CreateTextTemplate(node, my_xpath);
+                    XmlNode newtemplate = CreateTextTemplate(node, xpathToHere + "/text()");
                     if (newtemplate != null) {
                         templates.Add(newtemplate);
                     }
@@ -1284,9 +1278,6 @@ namespace VELLATRO.xslt {
 
             // make sure mixed content is supported
             if (m_options.MixedContent && !gotText) {
-                string xpathtmp = xpathToHere;
-                xpathtmp += "/text()";
-
                 XmlNode firstpara = SelectSingleNodeNoFail(guide, "w:p", GetWordSpecificNSMgr());
                 if (firstpara == null) {
                     firstpara = m_doc.CreateElement("w:p", Wml2xslt.WordSchema);
@@ -1294,7 +1285,7 @@ namespace VELLATRO.xslt {
                 }
 
                 Debug.Assert(firstpara != null, "couldn't find or create a para!");
-                XmlNode newtemplate = CreateTextTemplate(AddTempTR(firstpara), xpathtmp);
+                XmlNode newtemplate = CreateTextTemplate(AddTempTR(firstpara), xpathToHere + "/text()");
 
                 if (newtemplate != null) {
                     templates.Add(newtemplate);
